@@ -524,6 +524,7 @@ namespace TelveLio {
             InternalItemsSource = new List<KeyValuePair<string, string>>();
 
             Loaded += new RoutedEventHandler(Selector_Loaded);
+            IsKeyboardFocusWithinChanged += new DependencyPropertyChangedEventHandler(Selector_IsKeyboardFocusWithinChanged);
         }
 
         public void SetFocus() {
@@ -563,7 +564,7 @@ namespace TelveLio {
 
         /// <summary>
         /// ValidationFailed is raised only at the moment keyboard focus leaves the whole control
-        /// while no item is picked. No handler is attached here.
+        /// while no item is picked.
         /// </summary>
         private void Selector_IsKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e) {
             if ((bool)e.OldValue && !(bool)e.NewValue)

@@ -205,6 +205,7 @@ namespace TelveLio
             SearchResults = new ObservableCollection<KeyValuePair<string, string>>();
             InternalItemsSource = new List<KeyValuePair<string, string>>();
             Loaded += Selector_Loaded;
+            IsKeyboardFocusWithinChanged += Selector_IsKeyboardFocusWithinChanged;
         }
 
         private void Selector_Loaded(object sender, RoutedEventArgs e)
@@ -227,11 +228,11 @@ namespace TelveLio
                 if (!InternalItemsSource.Any())
                     ItemsSourceChangedInternal(ItemsSource);
             }
-            // This assigns ComparisonFunc and CaseSensitivityFunc (starts-with, case-insensitive).
-            // GetSelections and the key-up continuation call both delegates without a null check,
-            // so they must exist before the first search.
-            SearchModeChangedInternal(SearchMode.StartsWith);
-            CaseSensitivityChangedInternal(false);
+            // This assigns ComparisonFunc and CaseSensitivityFunc from the control's own SearchMode
+            // and IsCaseSensitive. GetSelections and the key-up continuation call both delegates
+            // without a null check, so they must exist before the first search.
+            SearchModeChangedInternal(SearchMode);
+            CaseSensitivityChangedInternal(IsCaseSensitive);
         } 
           
         public void SetFocus()
