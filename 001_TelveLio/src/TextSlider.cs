@@ -470,6 +470,9 @@ namespace TelveLio
             // general format.
             StringFormat = StringFormat ?? string.Empty;
             TrackColumn = Template.FindName("TrackColumn", this) as ColumnDefinition;
+            // Applies the current CompactMode now, because any earlier change happened before
+            // TrackColumn existed.
+            CompactModeChanged(this, new DependencyPropertyChangedEventArgs());
         } // eom
         #endregion OnApplyTemplate()
 
@@ -1013,7 +1016,7 @@ namespace TelveLio
         {
             TextSlider s = sender as TextSlider;
             // TrackColumn only exists after the template is applied. A change made before that is
-            // not reapplied by this handler.
+            // picked up by OnApplyTemplate.
             if (s.TrackColumn == null) return;
             // Auto sizes the track column to its content, which places the boxes side by side.
             // Star lets the track fill the remaining width.
