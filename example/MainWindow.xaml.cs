@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using TelveLio;
@@ -9,14 +10,6 @@ namespace Example
     {
         public string Code { get; set; }
         public string Name { get; set; }
-    }
-
-    /// <summary>
-    /// Selector and SelectorTextBox read the item type from the base type's generic argument, so
-    /// their source derives from ObservableCollection.
-    /// </summary>
-    public class ProductList : ObservableCollection<Product>
-    {
     }
 
     public class Security : ICUSIP
@@ -33,7 +26,7 @@ namespace Example
         {
             InitializeComponent();
 
-            var products = new ProductList();
+            var products = new List<Product>();
             for (int i = 1; i <= 120; i++)
                 products.Add(new Product { Code = "P" + i.ToString("000"), Name = "Product " + i });
 

@@ -539,11 +539,9 @@ namespace TelveLio {
             Loaded -= new RoutedEventHandler(Selector_Loaded);
 
             if (ItemsSource != null) {
-                // The element type is read from the first generic argument of the list's base
-                // type, so ItemsSource must be an instance of a class deriving from a generic
-                // collection, for example a subclass of ObservableCollection<T>. A plain List<T>
-                // has a non-generic base type and this line throws.
-                var argType = ItemsSource.GetType().BaseType.GetGenericArguments()[0];
+                // The element type is read from the IEnumerable<T> that the list implements, so a
+                // List<T>, an array or an ObservableCollection<T> (or a subclass) all serve.
+                var argType = ItemsSource.GetType().GetInterfaces().First(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IEnumerable<>)).GetGenericArguments()[0];
                 IDProperty = argType.GetProperty(SelectedValuePath);
                 DescProperty = argType.GetProperty(DisplayMemberPath);
 
@@ -598,13 +596,13 @@ namespace TelveLio {
 
         /// <summary>
         /// Tab is handled on KeyDown because focus leaves the description box before KeyUp would
-        /// fire. ignoreTabKey marks that Tab as consumed, so the KeyUp that then arrives at the
-        /// results list does not move focus a second time.
+        /// fire. ignoreTabKey marks that Tab as consumed when it sends focus into the open results
+        /// list, so the KeyUp that then arrives there does not move focus a second time.
         /// </summary>
         private void DescTextBox_KeyDown(object sender, KeyEventArgs e) {
             if (e.Key == Key.Tab && Keyboard.Modifiers == ModifierKeys.None) {
-                ignoreTabKey = true;
                 TextBox_KeyUp(sender, e);
+                ignoreTabKey = IsPopupOpen && SearchResultsList.SelectedItem != null;
             }
         }
 
@@ -693,6 +691,10 @@ namespace TelveLio {
 
                     return results;
                 }).ContinueWith(task => {
+                    // A search that ends after a later one was started for newer text is dropped,
+                    // so stale results never replace the current ones.
+                    if (textBox.Text != searchTerm) return;
+
                     SearchResults = task.Result;
 
                     if (SearchResults.Any()) {
@@ -732,9 +734,11 @@ namespace TelveLio {
             else
                 func = (x => x.Value);
 
-            for (int i = 0; i < InternalItemsSource.Count; i++) {
-                if (ComparisonFunc(CaseSensitivityFunc(func(InternalItemsSource[i])), searchTerm)) {
-                    matches.Add(InternalItemsSource[i]);
+            // The list is read once, so a source swapped in meanwhile does not change it mid-scan.
+            var items = InternalItemsSource;
+            for (int i = 0; i < items.Count; i++) {
+                if (ComparisonFunc(CaseSensitivityFunc(func(items[i])), searchTerm)) {
+                    matches.Add(items[i]);
 
                     if (matches.Count == maxResults)
                         break;
@@ -803,17 +807,21 @@ namespace TelveLio {
         private static void ItemsSourceChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e) {
             var obj = sender as Selector;
             // The reflected ID and description properties are only resolved in Selector_Loaded, so
-            // a source assigned before loading is copied there instead of here.
-            if (obj.IDProperty == null || obj.DescProperty == null || e.NewValue == null) return;
+            // a source assigned before loading is copied there instead of here. A null source
+            // empties the list.
+            if (obj.IDProperty == null || obj.DescProperty == null) return;
 
-            obj.ItemsSourceChangedInternal((IList)e.NewValue);
+            obj.ItemsSourceChangedInternal((IList)e.NewValue ?? new object[0]);
         }
 
         private void ItemsSourceChangedInternal(IList list) {
-            InternalItemsSource.Clear();
+            // The new list is filled first and then swapped in, so a search running on a worker
+            // thread keeps the whole list it started with. A null ID or description becomes "".
+            var items = new List<KeyValuePair<string, string>>();
 
             for (int i = 0; i < list.Count; i++)
-                InternalItemsSource.Add(new KeyValuePair<string, string>(IDProperty.GetValue(list[i], null).ToString(), DescProperty.GetValue(list[i], null).ToString()));
+                items.Add(new KeyValuePair<string, string>(IDProperty.GetValue(list[i], null).NullToString(), DescProperty.GetValue(list[i], null).NullToString()));
+            InternalItemsSource = items;
         }
 
         #region [ INotifyPropertyChanged Implementation ]

@@ -213,10 +213,9 @@ namespace TelveLio
             Loaded -= Selector_Loaded;
             if (ItemsSource != null)
             {
-                // The item type is taken from the first generic argument of the ItemsSource's base
-                // class. ItemsSource must therefore be an instance of a type deriving from a
-                // generic collection whose first type argument is the item type.
-                var type = ItemsSource.GetType().BaseType.GetGenericArguments()[0];
+                // The item type is taken from the IEnumerable<T> that the ItemsSource implements,
+                // so a List<T>, an array or an ObservableCollection<T> (or a subclass) all serve.
+                var type = ItemsSource.GetType().GetInterfaces().First(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IEnumerable<>)).GetGenericArguments()[0];
                 // SelectedValuePath and DisplayMemberPath must name public properties of that item
                 // type and must be set before Loaded. Otherwise these lookups are null and the
                 // internal list is never built.
@@ -365,7 +364,10 @@ namespace TelveLio
                             // The continuation is scheduled on the UI synchronization context,
                             // which is why it can set SearchResults and the list directly.
                             // NotOnFaulted means a lookup that throws leaves the previous results
-                            // and popup state unchanged.
+                            // and popup state unchanged. A search that ends after a later one was
+                            // started for newer text is dropped, so stale results never replace
+                            // the current ones.
+                            if (TB.Text != searchTerm) return;
                             this.SearchResults = task.Result;
                             if (SearchResults.Any())
                             {
@@ -410,11 +412,13 @@ namespace TelveLio
             else
                 selExpr = x => x.Value;
 
-            for (int i = 0; i < InternalItemsSource.Count; i++)
+            // The list is read once, so a source swapped in meanwhile does not change it mid-scan.
+            var items = InternalItemsSource;
+            for (int i = 0; i < items.Count; i++)
             {
-                if (ComparisonFunc(CaseSensitivityFunc(selExpr(InternalItemsSource[i])), searchTerm))
+                if (ComparisonFunc(CaseSensitivityFunc(selExpr(items[i])), searchTerm))
                 {
-                    returnList.Add(InternalItemsSource[i]);
+                    returnList.Add(items[i]);
                     if (returnList.Count == maxResults)
                     {
                         break;
@@ -460,20 +464,23 @@ namespace TelveLio
         static void ItemsSourceChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
             SelectorTextBox S = sender as SelectorTextBox;
-            // Changes arriving before Loaded, or with a null list, are ignored. Selector_Loaded
-            // performs the first conversion.
-            if (S.IDProperty == null || S.DescProperty == null || e.NewValue == null)
+            // Changes arriving before Loaded are ignored; Selector_Loaded performs the first
+            // conversion. A null list empties the internal one.
+            if (S.IDProperty == null || S.DescProperty == null)
                 return;
-            S.ItemsSourceChangedInternal((IList)e.NewValue);
+            S.ItemsSourceChangedInternal((IList)e.NewValue ?? new object[0]);
         }
 
         void ItemsSourceChangedInternal(IList list)
         {
             // The internal list is a snapshot of string pairs. Adding to or editing the bound
-            // collection afterwards is not seen until ItemsSource itself is replaced.
-            InternalItemsSource.Clear();
+            // collection afterwards is not seen until ItemsSource itself is replaced. The snapshot
+            // is filled first and then swapped in, so a running background search keeps the whole
+            // list it started with. A null ID or description becomes "".
+            var items = new List<KeyValuePair<string, string>>();
             for (int i = 0; i < list.Count; i++)
-                InternalItemsSource.Add(new KeyValuePair<string, string>(IDProperty.GetValue(list[i], null).ToString(), DescProperty.GetValue(list[i], null).ToString()));
+                items.Add(new KeyValuePair<string, string>(IDProperty.GetValue(list[i], null).NullToString(), DescProperty.GetValue(list[i], null).NullToString()));
+            InternalItemsSource = items;
         }
 
         #region INotifyPropertyChanged Members

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace TelveLio
 {
@@ -613,11 +614,11 @@ namespace TelveLio
                 else
                 {
                     double tmp = 0;
-                    // Currency signs and thousands separators are stripped before parsing, so
-                    // "$1,234.567" parses as 1234.567. At Precision 2 that becomes 1234.57. If
-                    // either box fails to parse, the whole update is abandoned and the properties,
-                    // thumbs and events are left untouched.
-                    if (!double.TryParse(MinTextBox.Text.Replace("$", "").Replace(",", ""), out tmp))
+                    // Currency signs and the culture's thousands separators are stripped before
+                    // parsing, so under en-US "$1,234.567" parses as 1234.567. At Precision 2 that
+                    // becomes 1234.57. If either box fails to parse, the whole update is abandoned
+                    // and the properties, thumbs and events are left untouched.
+                    if (!double.TryParse(MinTextBox.Text.Replace("$", "").Replace(NumberFormatInfo.CurrentInfo.NumberGroupSeparator, ""), out tmp))
                         return;
                     else
                         newMin = Math.Round(tmp, Precision);
@@ -628,7 +629,7 @@ namespace TelveLio
                 else
                 {
                     double tmp = 0;
-                    if (!double.TryParse(MaxTextBox.Text.Replace("$", "").Replace(",", ""), out tmp))
+                    if (!double.TryParse(MaxTextBox.Text.Replace("$", "").Replace(NumberFormatInfo.CurrentInfo.NumberGroupSeparator, ""), out tmp))
                         return;
                     else
                         newMax = Math.Round(tmp, Precision);

@@ -20,6 +20,11 @@ namespace TelveLio.Tests
             public List<int> Ignored { get; set; }
         }
 
+        public class Reading
+        {
+            public double Value { get; set; }
+        }
+
         [Serializable]
         public class Node
         {
@@ -65,6 +70,11 @@ namespace TelveLio.Tests
                 "\"\",\"2\",\"15\",\"\"",
                 Utilities.ConvertToCSV(rows, true, true));
             Assert.Equal("\"c\",\"\",\"5\",\"False\"" + nl, Utilities.ConvertToCSV(rows.Skip(1).ToList(), false, false));
+
+            // A double's text may use exponent notation or a symbol; NaN has no decimal form and
+            // is left out of the total.
+            var readings = new List<Reading> { new Reading { Value = 0.00001 }, new Reading { Value = double.NaN }, new Reading { Value = 2 } };
+            Assert.Equal("\"1E-05\"" + nl + "\"NaN\"" + nl + "\"2\"" + nl + "\"2.00001\"", Utilities.ConvertToCSV(readings, false, true));
         }
 
         [Fact]

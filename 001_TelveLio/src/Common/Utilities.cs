@@ -10,6 +10,7 @@ using System.Windows.Markup;
 using System.Windows.Documents;
 using System.Windows.Controls;
 using System.IO;
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Text;
 
@@ -129,8 +130,11 @@ namespace TelveLio.Common
                 for (int i = 0; i < props.Count(); i++)
                 {
                     val = (props[i].GetValue(t, null) ?? "").ToString();
-                    // Null numeric values become empty strings and are left out of the total.
-                    if (includeTotals && isNumeric[i] && !String.IsNullOrEmpty(val)) totals[i] += Convert.ToDecimal(val);
+                    // Null numeric values become empty strings and are left out of the total, and so is
+                    // a value with no decimal form (NaN, infinity, past decimal's range); exponent
+                    // notation is parsed.
+                    decimal number;
+                    if (includeTotals && isNumeric[i] && !String.IsNullOrEmpty(val) && Decimal.TryParse(val, NumberStyles.Float, CultureInfo.CurrentCulture, out number)) totals[i] += number;
                     sb.Append(quote(val));
                     if (i < props.Count() - 1) sb.Append(",");
                 }
@@ -251,7 +255,8 @@ namespace TelveLio.Common
             {
                 if (!File.Exists(nextFilePath)) break;
                 i++;
-                nextFilePath = dir + "\\" + seedFileName + i.ToString() + ext;
+                // A bare file name has an empty directory and stays in the current folder.
+                nextFilePath = (String.IsNullOrEmpty(dir) ? "" : dir + "\\") + seedFileName + i.ToString() + ext;
             }
             return nextFilePath;
         }
