@@ -171,26 +171,9 @@ namespace TelveLio
             set { SetValue(ResultsListWidthProperty, value); }
         }
 
-        SelectingHandler _selectingEvent;
-        public event SelectingHandler Selecting
-        {
-            add { _selectingEvent = (SelectingHandler)Delegate.Combine(_selectingEvent, value); }
-            remove { _selectingEvent = (SelectingHandler)Delegate.Remove(_selectingEvent, value); }
-        } 
-             
-        ItemSelectedHandler _selectionChangedEvent;
-        public event ItemSelectedHandler SelectionChanged
-        {
-            add { _selectionChangedEvent = (ItemSelectedHandler)Delegate.Combine(_selectionChangedEvent, value); }
-            remove { _selectionChangedEvent = (ItemSelectedHandler)Delegate.Remove(_selectionChangedEvent, value); }
-        }
-     
-        EventHandler _validationFailedEvent;
-        public event EventHandler ValidationFailed
-        {
-            add { _validationFailedEvent = (EventHandler)Delegate.Combine(_validationFailedEvent, value); }
-            remove { _validationFailedEvent = (EventHandler)Delegate.Remove(_validationFailedEvent, value); }
-        }
+        public event SelectingHandler Selecting;
+        public event ItemSelectedHandler SelectionChanged;
+        public event EventHandler ValidationFailed;
 
         static SelectorTextBox()
         {
@@ -204,13 +187,13 @@ namespace TelveLio
             // SelectorTextBox.
             SearchResults = new ObservableCollection<KeyValuePair<string, string>>();
             InternalItemsSource = new List<KeyValuePair<string, string>>();
-            Loaded += Selector_Loaded;
-            IsKeyboardFocusWithinChanged += Selector_IsKeyboardFocusWithinChanged;
+            Loaded += SelectorTextBox_Loaded;
+            IsKeyboardFocusWithinChanged += SelectorTextBox_IsKeyboardFocusWithinChanged;
         }
 
-        private void Selector_Loaded(object sender, RoutedEventArgs e)
+        private void SelectorTextBox_Loaded(object sender, RoutedEventArgs e)
         {
-            Loaded -= Selector_Loaded;
+            Loaded -= SelectorTextBox_Loaded;
             if (ItemsSource != null)
             {
                 // The item type is taken from the IEnumerable<T> that the ItemsSource implements,
@@ -241,13 +224,13 @@ namespace TelveLio
             Dispatcher.BeginInvoke(new Action(() => SearchTextBox.Focus()));
         }
 
-        void Selector_IsKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
+        void SelectorTextBox_IsKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // This fires only when focus leaves the control entirely, not when it moves between
             // the text box and the results list inside it. It reports text that was left without a
             // confirmed selection.
             if ((bool)e.OldValue && !(bool)e.NewValue)
-                if (!IsItemSelected && _validationFailedEvent != null) _validationFailedEvent(this, new EventArgs());
+                if (!IsItemSelected && ValidationFailed != null) ValidationFailed(this, new EventArgs());
         } 
 
         System.Reflection.PropertyInfo IDProperty;
@@ -312,8 +295,8 @@ namespace TelveLio
             // always fires.
             if (!this.OldSelectedItem.Equals(this.SelectedItem))
             {
-                if (this._selectionChangedEvent != null)
-                    this._selectionChangedEvent(this, this.SelectedItem);
+                if (this.SelectionChanged != null)
+                    this.SelectionChanged(this, this.SelectedItem);
             }
             this.OldSelectedItem = this.SelectedItem;
         }
@@ -353,8 +336,8 @@ namespace TelveLio
                         var searchResults = new ObservableCollection<KeyValuePair<string, string>>();    
                         // A Selecting handler replaces the built-in lookup entirely. It runs on a
                         // background thread, so it must not touch UI objects.
-                        if (_selectingEvent != null)
-                            searchResults = new ObservableCollection<KeyValuePair<string, string>>(_selectingEvent(this, this.SearchTermType, searchTerm));
+                        if (Selecting != null)
+                            searchResults = new ObservableCollection<KeyValuePair<string, string>>(Selecting(this, this.SearchTermType, searchTerm));
                         else
                             searchResults = new ObservableCollection<KeyValuePair<string, string>>(GetSelections(this.SearchTermType, searchTerm, maxResults));                        
                         return searchResults; 
@@ -464,8 +447,8 @@ namespace TelveLio
         static void ItemsSourceChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
             SelectorTextBox S = sender as SelectorTextBox;
-            // Changes arriving before Loaded are ignored; Selector_Loaded performs the first
-            // conversion. A null list empties the internal one.
+            // Changes arriving before Loaded are ignored; SelectorTextBox_Loaded performs the
+            // first conversion. A null list empties the internal one.
             if (S.IDProperty == null || S.DescProperty == null)
                 return;
             S.ItemsSourceChangedInternal((IList)e.NewValue ?? new object[0]);
@@ -485,12 +468,7 @@ namespace TelveLio
 
         #region INotifyPropertyChanged Members
         
-        PropertyChangedEventHandler _propertyChanged;
-        public event PropertyChangedEventHandler PropertyChanged
-        { 
-            add { _propertyChanged = (PropertyChangedEventHandler)Delegate.Combine(_propertyChanged, value); } 
-            remove { _propertyChanged = (PropertyChangedEventHandler)Delegate.Remove(_propertyChanged, value); } 
-        }
+        public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
         /// Notifies listeners by name. It has no effect when no PropertyChanged handler is
@@ -498,9 +476,9 @@ namespace TelveLio
         /// </summary>
         public void RaisePropertyChanged(string name)
         {
-            if (_propertyChanged != null)
+            if (PropertyChanged != null)
             {
-                _propertyChanged(this, new PropertyChangedEventArgs(name)); 
+                PropertyChanged(this, new PropertyChangedEventArgs(name)); 
             }
         } 
         #endregion
