@@ -12,8 +12,7 @@ namespace TelveLio
     }
 
     /// <summary>
-    /// Which half of an item a term is searched in: its key (ID) or its description. The order
-    /// matters, since Selector casts 0 to ID and 1 to Description.
+    /// Which half of an item a term is searched in: its key (ID) or its description.
     /// </summary>
     public enum SearchTermType
     {

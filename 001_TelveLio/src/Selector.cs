@@ -649,9 +649,8 @@ namespace TelveLio {
         private void TextBox_KeyUp(object sender, KeyEventArgs e) {
             var textBox = (TextBox)sender;
             // The template part name decides whether the ID or the description is searched; every
-            // other box counts as description. The cast relies on the enum order ID = 0,
-            // description = 1.
-            var termType = (SearchTermType)(textBox.Name == "PART_IDTextBox" ? 0 : 1);
+            // other box counts as description.
+            var termType = textBox.Name == "PART_IDTextBox" ? SearchTermType.ID : SearchTermType.Description;
             var searchTerm = textBox.Text;
 
             // An empty box is treated like Escape: the text is cleared and the popup closes, so no
