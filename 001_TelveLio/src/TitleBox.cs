@@ -212,15 +212,15 @@ namespace TelveLio
 
         private void LayoutChangedInternal(Orientation newLayout)
         {
-            double left, bottom;
-            left = bottom = 0;
+            double right, bottom;
+            right = bottom = 0;
             // Horizontal puts the gap to the right of the title, before content placed beside it.
             // Vertical puts it below the title, above the content, for example Thickness(0,0,0,3).
-            if (newLayout == Orientation.Horizontal) left = 3;
+            if (newLayout == Orientation.Horizontal) right = 3;
             else bottom = 3;
 
             // This is skipped until the template has provided TitleBorder.
-            if (TitleBorder != null) TitleBorder.Margin = new Thickness(0, 0, left, bottom);
+            if (TitleBorder != null) TitleBorder.Margin = new Thickness(0, 0, right, bottom);
         }
     }
 }
