@@ -681,7 +681,7 @@ namespace TelveLio {
                 // maxResults on the UI thread first. The Selecting handler, when attached, is also
                 // invoked on that worker thread and replaces the built-in search entirely.
                 Task<ObservableCollection<KeyValuePair<string, string>>>.Factory.StartNew(() => {
-                    ObservableCollection<KeyValuePair<string, string>> results = new ObservableCollection<KeyValuePair<string, string>>();
+                    ObservableCollection<KeyValuePair<string, string>> results;
 
                     if (Selecting != null)
                         results = new ObservableCollection<KeyValuePair<string, string>>(Selecting(this, termType, searchTerm));

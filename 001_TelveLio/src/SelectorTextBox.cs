@@ -333,7 +333,7 @@ namespace TelveLio
                     var maxResults = MaxResultsCount;                           
                     Task<ObservableCollection<KeyValuePair<string, string>>>.Factory.StartNew(() => 
                     {
-                        var searchResults = new ObservableCollection<KeyValuePair<string, string>>();    
+                        ObservableCollection<KeyValuePair<string, string>> searchResults;    
                         // A Selecting handler replaces the built-in lookup entirely. It runs on a
                         // background thread, so it must not touch UI objects.
                         if (Selecting != null)

@@ -700,16 +700,14 @@ namespace TelveLio
                 MinTextBox.Text = "";
             else
             {
-                double outValToString = Convert.ToDouble(newMin);
-                MinTextBox.Text = outValToString.ToString(StringFormat);
+                MinTextBox.Text = Convert.ToDouble(newMin).ToString(StringFormat);
             }
 
             if (newMax == null)
                 MaxTextBox.Text = "";
             else
             {
-                double outValToString = Convert.ToDouble(newMax);
-                MaxTextBox.Text = outValToString.ToString(StringFormat);
+                MaxTextBox.Text = Convert.ToDouble(newMax).ToString(StringFormat);
             }
 
 
@@ -832,9 +830,8 @@ namespace TelveLio
             if (!EnforceMinMax)
                 return;
 
-            // Both are assigned on every branch below. The initial zero is never used.
-            double? adjustmentMin = new double?(0);
-            double? adjustmentMax = new double?(0);
+            double? adjustmentMin;
+            double? adjustmentMax;
 
             // The leading edge is moved first so that it is the one clamped against the track end.
             // The trailing thumb then follows at the overlay's current width, which keeps the span

@@ -105,7 +105,7 @@ namespace TelveLio
 
         public ViewManager()
         {
-            Source = new ObservableCollection<T>(new List<T>());
+            Source = new ObservableCollection<T>();
             CollectionView = new System.Windows.Data.ListCollectionView(Source);
             // Default page size of 50 applies until a caller changes it.
             PageSize = 50;

@@ -318,8 +318,8 @@ namespace TelveLio.Common
         public static double Factorial(int n)
         {
             if (n == 0) return 1.0D;
-            double val = (double)n;
-            for (int i = n - 1; i > 1; i--) val *= (double)i;
+            double val = n;
+            for (int i = n - 1; i > 1; i--) val *= i;
             return val;
         }
 
