@@ -134,7 +134,7 @@ namespace TelveLio.Common
                     // a value with no decimal form (NaN, infinity, past decimal's range); exponent
                     // notation is parsed.
                     decimal number;
-                    if (includeTotals && isNumeric[i] && !String.IsNullOrEmpty(val) && Decimal.TryParse(val, NumberStyles.Float, CultureInfo.CurrentCulture, out number)) totals[i] += number;
+                    if (includeTotals && isNumeric[i] && Decimal.TryParse(val, NumberStyles.Float, CultureInfo.CurrentCulture, out number)) totals[i] += number;
                     sb.Append(quote(val));
                     if (i < props.Count() - 1) sb.Append(",");
                 }
